@@ -5,6 +5,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Linq.Expressions;
+using System.Runtime.CompilerServices;
 using System.Runtime.Serialization;
 using System.Text;
 using System.Threading;
@@ -915,7 +916,7 @@ namespace Modest.Executables.Modes
             /// that property invalid, and assigning null clears the error. Run refuses to proceed
             /// while Error is non-empty.
             /// </summary>
-            protected override void OnPropertyChanged(string propertyName)
+            protected override void OnPropertyChanged([CallerMemberName] string propertyName = null)
             {
                 base.OnPropertyChanged(propertyName);
 
