@@ -173,12 +173,12 @@ namespace Modest.Language
 
         private string Next()
         {
-            return tokens[Math.Min(position++, tokens.Count - 1)].Text;
+            return tokens[position++].Text;
         }
 
         private ModelException Error(string message)
         {
-            return new ModelException(tokens[Math.Min(position, tokens.Count - 1)].Line, message);
+            return new ModelException(tokens[position].Line, message);
         }
 
         private void Expect(string text)
