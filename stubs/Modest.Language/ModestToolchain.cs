@@ -53,8 +53,9 @@ namespace Modest.Language
             {
                 var file = 0;
                 var line = e.Line;
-                while (file < texts.Length - 1 && line > texts[file].Count(c => c == '\n') + 1)
-                    line -= texts[file++].Count(c => c == '\n') + 1;
+                var lineCounts = texts.Select(text => text.Count(c => c == '\n') + 1).ToArray();
+                while (file < texts.Length - 1 && line > lineCounts[file])
+                    line -= lineCounts[file++];
                 errors.ReportError(files[file] + ":" + line + ": " + e.Message);
                 return null;
             }

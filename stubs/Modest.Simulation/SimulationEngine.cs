@@ -189,9 +189,14 @@ namespace Modest.Simulation
             return true;
         }
 
+        private static double Estimate(int successes, int runs)
+        {
+            return (successes + 2.0) / (runs + 4);
+        }
+
         private static double Deviation(int successes, int runs)
         {
-            var estimate = (successes + 2.0) / (runs + 4);
+            var estimate = Estimate(successes, runs);
             return Math.Sqrt(estimate * (1 - estimate) / (runs + 4));
         }
 
@@ -203,7 +208,7 @@ namespace Modest.Simulation
             {
                 var k = total.Successes[i];
                 var deviation = Deviation(k, total.Runs);
-                var center = (k + 2.0) / (total.Runs + 4);
+                var center = Estimate(k, total.Runs);
                 // Without a confidence the width is given and the confidence computed, else the reverse.
                 var halfWidth = parameters.Confidence == 0 ? parameters.Width : z * deviation;
                 var confidence = parameters.Confidence == 0 ? 2 * Normal.CDF(0, 1, parameters.Width / deviation) - 1 : parameters.Confidence;
