@@ -974,9 +974,8 @@ namespace Modest.Executables.Modes
                         this["IgnoreBound"] = "The ignore bound parameter for confluence/partial order must be positive.";
                     else
                         this["IgnoreBound"] = null;
-                // Zero batches is accepted by this check, which only rejects negative sizes.
                 if (propertyName == "BufferSize")
-                    if (bufferSize < 0)
+                    if (bufferSize <= 0)
                         this["BufferSize"] = "The size of the buffer must be positive.";
                     else
                         this["BufferSize"] = null;

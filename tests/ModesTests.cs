@@ -66,6 +66,7 @@ namespace Modest.Executables.Modes.Tests
         [InlineData("Invalid value \"foo\" for option --statistical.", "--statistical", "foo", "--help")]
         [InlineData("The number of simulation threads must be non-negative.", "--threads", "-1")]
         [InlineData("The ignore bound parameter for confluence/partial order must be positive.", "--ignore-bound", "0")]
+        [InlineData("The size of the buffer must be positive.", "--buffer-size", "0")]
         [InlineData("File \"none.modest\" not found.", "none.modest")]
         public void UsageErrorsStopBeforeAnythingRuns(string message, params string[] args)
         {
