@@ -250,11 +250,14 @@ namespace Modest.Executables.Modes
             public ModesParams() {}
 
             /// <summary>
-            /// Copying relies on the base copy constructor. The fields declared in this class are
-            /// not copied here.
+            /// Copying relies on the base copy constructor for the base settings and on Load for
+            /// the fields declared in this class.
             /// </summary>
             public ModesParams(ModesParams other)
-                : base(other) {}
+                : base(other)
+            {
+                Load(other);
+            }
 
             /// <summary>
             /// Deserialisation reads the same keys GetObjectData writes, so the two lists must stay
