@@ -101,8 +101,9 @@ namespace Modest.Executables.Modes
 
             IInputToolchain inputToolchain;
             // An empty Guid means no --input option was given, so the input toolchain is chosen
-            // from the input file names. A null result from either branch ends the run.
-            if (parameters.InputFormalism == Guid.Empty)
+            // from the input file names; without input files, selection reports the error. A
+            // null result from either branch ends the run.
+            if (parameters.InputFormalism == Guid.Empty || parameters.InputFiles == null)
                 inputToolchain = CommandLineHelper.SelectInputToolchain(parameters.InputFiles);
             else
                 inputToolchain = (IInputToolchain)Components.Instance.GetRequired(parameters.InputFormalism);

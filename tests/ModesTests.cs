@@ -86,6 +86,7 @@ namespace Modest.Executables.Modes.Tests
         {
             File.WriteAllText(Path.Combine(directory, "model.txt"), "");
             Assert.Equal("Error: No input file specified.\n", Run().Error);
+            Assert.Equal("Error: No input file specified.\n", Run("--input", "Modest").Error);
             Assert.StartsWith("Error: No input formalism reads \".txt\" files", Run("model.txt").Error);
             var error = Run("--input", "11111111-2222-3333-4444-555555555555", "model.txt").Error;
             Assert.Equal("Error: Could not load component, check your modes installation.\n       Missing component is 11111111-2222-3333-4444-555555555555.\n", error);
