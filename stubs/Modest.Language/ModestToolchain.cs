@@ -1,5 +1,5 @@
 // Stand-in for the model-language plug-in: reads the small subset of the Modest language that
-// ../shared/DESIGN.md describes into a model that the simulation stand-in runs.
+// examples/walk.modest shows into a model that the simulation stand-in runs.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
